@@ -108,7 +108,7 @@ namespace HttpConnection
         private static string GetPathInDirectory(string baseDir, string fileName)
         {
             string basePath = Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string filePath = baseDir + "\\" + fileName;
+            string filePath = Path.Combine(baseDir, fileName);
             string fullPath = Path.GetFullPath(filePath);
             // The resolved path must lie strictly inside baseDir; a name such as "..\\x.zip" or an
             // empty name resolving to baseDir itself is rejected. The trailing separator on
@@ -272,7 +272,7 @@ namespace HttpConnection
                 }
                 // The list is always written to filelist.txt in the current directory and
                 // overwrites any earlier copy.
-                string filelist = ".\\filelist.txt";
+                string filelist = Path.Combine(".", "filelist.txt");
                 IEnumerable<string> headerdata;
                 if (responseGet.Content.Headers.TryGetValues("Content-Disposition", out headerdata))
                 {
@@ -362,13 +362,13 @@ namespace HttpConnection
                 string zipfilePath = "";
                 if (zipfileName.Length != 0)
                 {
-                    zipfilePath = workDir + "\\" + zipfileName;
+                    zipfilePath = Path.Combine(workDir, zipfileName);
                 }
                 else
                 {
                     // Default name used only when neither the caller nor a Content-Disposition
                     // header supplies one.
-                    zipfilePath = workDir + "\\XXX.zip";
+                    zipfilePath = Path.Combine(workDir, "XXX.zip");
                 }
                 IEnumerable<string> headerdata;
                 if (responseGet.Content.Headers.TryGetValues("Content-Disposition", out headerdata))
@@ -439,7 +439,7 @@ namespace HttpConnection
             //request headerのAcceptをクリアする。
             httpClient.DefaultRequestHeaders.Accept.Clear();
 
-            string zipfilePath = workDir + "\\" + zipfileName;
+            string zipfilePath = Path.Combine(workDir, zipfileName);
             //既存のアップロードファイルを削除
             File.Delete(zipfilePath);
 
