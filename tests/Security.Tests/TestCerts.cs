@@ -22,8 +22,7 @@ namespace Security.Tests
         {
             RSA rsa = RSA.Create(2048);
             var request = new CertificateRequest(subject, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            DateTimeOffset notAfter = DateTimeOffset.Now.AddDays(daysFromNow);
-            return request.Create(ca, notAfter.AddDays(-10), notAfter, serial).CopyWithPrivateKey(rsa);
+            return request.Create(ca, DateTimeOffset.Now.AddDays(-20), DateTimeOffset.Now.AddDays(daysFromNow), serial).CopyWithPrivateKey(rsa);
         }
 
         public static string SavePfx(X509Certificate2 cert, string password)
