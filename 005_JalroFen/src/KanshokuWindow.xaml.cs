@@ -188,7 +188,7 @@ new System.Diagnostics.TraceSource(typeof(KanshokuWindow).FullName);
                     }
 
                     //失効情報取得
-                    int validateResult = await OcspClient.OcspClient.ValidateOCSP(
+                    int validateResult = (int)await OcspClient.OcspClient.ValidateOCSP(
                         TextBoxCertFilePath.Text,
                         this.PasswordBoxCert.Password,
                         MainWindow.ocspURL,
