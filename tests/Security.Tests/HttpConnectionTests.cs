@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Threading.Tasks;
 using Xunit;
+using FileSign = FileSignature.FileSignature;
 using Http = HttpConnection.HttpConnection;
 
 namespace Security.Tests
@@ -74,19 +75,33 @@ namespace Security.Tests
         }
 
         [Fact]
-        public async Task UploadOfSmallAndSplitZipIsJoinedAndConfirmed()
+        public async Task SignJobDownloadsSignsUploadsAndConfirms()
+        {
+            await service.LoginAsync();
+            var ca = TestCerts.CreateCa("CN=Test Court CA, O=Japanese Judiciary");
+            string p12 = TestCerts.SavePfx(TestCerts.Issue(ca, "CN=Judge, O=Japanese Judiciary", new byte[] { 0x41 }), "pw");
+            string upload = Path.Combine(service.Data, "1001", "upload");
+
+            // As SignWindow joins them: download, sign each XML, upload whole, confirm.
+            await Http.DownloadAsync(service.Url + "/download", workDir, zipDir);
+            foreach (string xml in Directory.GetFiles(zipDir, "*.xml"))
+            {
+                FileSign.Sign(xml, p12, "pw");
+            }
+            await Http.UploadAsync(service.Url + "/upload", workDir, zipDir, "1001.zip");
+            await Http.PostConfirmAsync(service.Url + "/confirm", "確定", "0");
+
+            ZipFile.ExtractToDirectory(Path.Combine(upload, "1001.zip"), zipDir, true);
+            Assert.True(FileSign.VerifySignature(Path.Combine(zipDir, "a.xml")));
+            Assert.Equal("b", File.ReadAllText(Path.Combine(zipDir, "b.txt")));
+            Assert.Equal("確定 0\n", File.ReadAllText(Path.Combine(upload, "confirm.txt")));
+        }
+
+        [Fact]
+        public async Task UploadAboveThePartSizeIsSplitAndJoinedBack()
         {
             await service.LoginAsync();
             string uploaded = Path.Combine(service.Data, "1001", "upload", "1001.zip");
-            File.WriteAllText(Path.Combine(zipDir, "signed.xml"), "<signed/>");
-
-            await Http.UploadAsync(service.Url + "/upload", workDir, zipDir, "1001.zip");
-
-            using (ZipArchive zip = ZipFile.OpenRead(uploaded))
-            {
-                Assert.Equal("signed.xml", Assert.Single(zip.Entries).FullName);
-            }
-
             byte[] large = new byte[2200000];
             new Random(1).NextBytes(large);
             File.WriteAllBytes(Path.Combine(zipDir, "large.bin"), large);
@@ -100,10 +115,6 @@ namespace Security.Tests
                 zip.GetEntry("large.bin").Open().CopyTo(content);
                 Assert.Equal(large, content.ToArray());
             }
-
-            await Http.PostConfirmAsync(service.Url + "/confirm", "確定", "0");
-
-            Assert.Equal("確定 0\n", File.ReadAllText(Path.Combine(service.Data, "1001", "upload", "confirm.txt")));
         }
     }
 }
