@@ -1,6 +1,5 @@
 using System.Configuration;
 using System.Diagnostics;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
@@ -68,17 +67,8 @@ namespace CryptoService
 
             SignedXml signedXml = new SignedXml(document);
             signedXml.LoadXml((XmlElement)signatures[0]);
-            bool result;
-            try
-            {
-                // Checks against the keys of the certificates that KeyInfo's X509Data carries.
-                result = signedXml.CheckSignature();
-            }
-            catch (CryptographicException e)
-            {
-                appTrace.TraceEvent(TraceEventType.Error, 2, "VerifyXml : " + e.Message);
-                result = false;
-            }
+            // Checks against the keys of the certificates that KeyInfo's X509Data carries.
+            bool result = signedXml.CheckSignature();
             appTrace.TraceEvent(TraceEventType.Information, 1, "VerifyXml " + xmlPath + " : " + result);
             return result;
         }
