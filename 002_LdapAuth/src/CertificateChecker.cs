@@ -21,7 +21,10 @@ namespace LdapAuth
 
         public async Task<bool> IsRevoked(string serialNumber)
         {
-            return await IsRevoked(serialNumber, new SearchRequest());
+            // The CRL is looked for under the server's first naming context, read from the root DSE.
+            SearchResultEntry rootDse = (await new SearchRequest(null, "(objectClass=*)", SearchScope.Base, "namingContexts").SendRequestAsync(connection)).Entries[0];
+            string baseDn = (string)rootDse.Attributes["namingContexts"][0];
+            return await IsRevoked(serialNumber, new SearchRequest(baseDn, "(objectClass=*)", SearchScope.Subtree, ATTR_KEY_CRL));
         }
 
         public async Task<bool> IsRevoked(string serialNumber, SearchRequest request)

@@ -29,7 +29,7 @@ namespace Security.Tests
             string conf = Path.Combine(dir, "slapd.conf");
             Directory.CreateDirectory(Path.Combine(dir, "db"));
             File.WriteAllText(conf, $"include /etc/ldap/schema/core.schema\npidfile {dir}/slapd.pid\nmodulepath /usr/lib/ldap\n"
-                + $"moduleload back_mdb\ndefaultsearchbase \"o=test\"\ndatabase mdb\nsuffix \"o=test\"\ndirectory {dir}/db\n");
+                + $"moduleload back_mdb\ndatabase mdb\nsuffix \"o=test\"\ndirectory {dir}/db\n");
             File.WriteAllText(Path.Combine(dir, "crl.ldif"), "dn: o=test\nobjectClass: organization\no: test\n\n"
                 + "dn: cn=CRL,o=test\nobjectClass: cRLDistributionPoint\ncn: CRL\n"
                 + "certificateRevocationList;binary:: " + Convert.ToBase64String(der) + "\n");
