@@ -85,9 +85,9 @@ namespace OcspClient
                 VerifyResponder(ocspResp, request, cacertificate);
                 result = VerifyResponse(ocspResp);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                throw new Exception(Message.Properties.Resources.MCE2088);
+                throw new Exception(Message.Properties.Resources.MCE2088, e);
             }
 
             appTrace.TraceEvent(TraceEventType.Information, 1, "ValidateOCSP end.");
@@ -101,9 +101,10 @@ namespace OcspClient
 
             var content = new System.Net.Http.ByteArrayContent(data);
             content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
-            httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(accept));
+            using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
+            request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(accept));
 
-            var response = await httpClient.PostAsync(url, content);
+            using var response = await httpClient.SendAsync(request);
 
             appTrace.TraceEvent(TraceEventType.Information, 1,
                     String.Format("{0} HttpStatusCode {1} ", "PostAsync", response.StatusCode));

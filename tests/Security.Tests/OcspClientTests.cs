@@ -37,6 +37,17 @@ namespace Security.Tests
         }
 
         [Fact]
+        public async Task RepeatedChecksSendOneAcceptValue()
+        {
+            var cert = TestCerts.Issue(service.Ca, "CN=Good User, O=Test", new byte[] { 0x10, 0x03 });
+
+            await Ocsp.ValidateOCSP(cert, service.Url + "/ocsp", service.Ca.RawData);
+            await Ocsp.ValidateOCSP(cert, service.Url + "/ocsp", service.Ca.RawData);
+
+            Assert.Equal("application/ocsp-response", service.LastAccept);
+        }
+
+        [Fact]
         public async Task OtherCaCertificateFails()
         {
             var cert = TestCerts.Issue(service.Ca, "CN=Good User, O=Test", new byte[] { 0x10, 0x02 });

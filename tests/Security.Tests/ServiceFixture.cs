@@ -17,6 +17,7 @@ namespace Security.Tests
         public X509Certificate2 Ca { get; } = TestCerts.CreateCa("CN=Test GPKI CA, O=Test");
         public string Data { get; } = Directory.CreateTempSubdirectory().FullName;
         public string Url { get; private set; }
+        public string LastAccept { get; private set; }
         private WebApplication app;
 
         public async Task InitializeAsync()
@@ -29,6 +30,11 @@ namespace Security.Tests
                 "--urls", "http://127.0.0.1:0", "--data", Data, "--ca", TestCerts.SavePfx(Ca, Password),
                 "--capassword", Password, "--users", "alice:secret", "--revoked", Convert.ToHexString(RevokedSerial),
                 "--Logging:LogLevel:Default", "Warning",
+            });
+            app.Use((context, next) =>
+            {
+                LastAccept = context.Request.Headers.Accept.ToString();
+                return next(context);
             });
             await app.StartAsync();
             Url = app.Urls.First();
