@@ -2,6 +2,7 @@ using Message.Properties;
 
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -52,10 +53,12 @@ namespace JalroFen
                 }
             };
 
-            // The listener is added in every constructor, but appTrace is static, so each window
-            // opened adds one more listener to the same source.
-            TraceLogListener.TraceLogListener listener = new TraceLogListener.TraceLogListener(".\\log\\application_ttossig_%YYYYMMDD%_%VERSION%.log");
-            appTrace.Listeners.Add(listener);
+            // appTrace is static, so only the first window adds the listener to the source.
+            if (!appTrace.Listeners.OfType<TraceLogListener.TraceLogListener>().Any())
+            {
+                TraceLogListener.TraceLogListener listener = new TraceLogListener.TraceLogListener(".\\log\\application_ttossig_%YYYYMMDD%_%VERSION%.log");
+                appTrace.Listeners.Add(listener);
+            }
             if (ConfigurationManager.AppSettings["LOG"] == "1")
             {
                 appTrace.Switch.Level = System.Diagnostics.SourceLevels.Information;
@@ -156,7 +159,8 @@ new System.Diagnostics.TraceSource(typeof(KanshokuWindow).FullName);
                 }
 
                 // These stay disabled while the awaits run, so the window cannot be closed and the
-                // path cannot change mid-check; finally enables them again.
+                // path cannot change mid-check; finally enables them again, the browse button only
+                // without an IC card.
                 ButtonSansho.IsEnabled = false;
                 ButtonClose.IsEnabled = false;
 
@@ -426,7 +430,7 @@ new System.Diagnostics.TraceSource(typeof(KanshokuWindow).FullName);
                 // Putting the cursor back here also covers the early returns and every exception
                 // path.
                 Mouse.OverrideCursor = preCursor;
-                ButtonSansho.IsEnabled = true;
+                ButtonSansho.IsEnabled = !MainWindow.ICCard;
                 ButtonClose.IsEnabled = true;
             }
         }
