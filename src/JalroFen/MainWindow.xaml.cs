@@ -38,7 +38,7 @@ namespace JalroFen
       #region private const
       private const string AES_IV = "<AES_IV_16BYTES>";
       private const string AES_Key = "<AES_KEY_16BYTE>";
-      private const string urlATextAES = "8U104IG1QarBVh1XL3cgjQFxy+Nlop4B6HHiPa13F8ZHsX9DUMiDWa5JOzkVd1zH";
+      private const string urlTextAES = "8U104IG1QarBVh1XL3cgjQFxy+Nlop4B6HHiPa13F8ZHsX9DUMiDWa5JOzkVd1zH";
       private const string loginTextAES = "WcPUqf5zfQWiATQi28qDCQ==";
       private const string signatureTextAES = "dc22VnD3nxqNb207EUUEXw==";
       private const string downlistTextAES = "L3k8Q5KU6f10HaNXw9wo4g==";
@@ -273,8 +273,8 @@ namespace JalroFen
          {
             Mouse.OverrideCursor = Cursors.Wait;
             // ログファイルの初期化
-            TraceLogListener.TraceLogListener pTst = new TraceLogListener.TraceLogListener(@".\log\application_ttossig_%YYYYMMDD%_%VERSION%.log");
-            appTrace.Listeners.Add(pTst);
+            TraceLogListener.TraceLogListener listener = new TraceLogListener.TraceLogListener(@".\log\application_ttossig_%YYYYMMDD%_%VERSION%.log");
+            appTrace.Listeners.Add(listener);
 
             // Any value other than "1", including a missing key, switches application logging off.
             if (ConfigurationManager.AppSettings["LOG"] == "1")
@@ -312,7 +312,7 @@ namespace JalroFen
             zipDir = GetZipDir();
             GetLogDir();
 
-            urlText = Decrypt(urlATextAES, AES_IV, AES_Key);
+            urlText = Decrypt(urlTextAES, AES_IV, AES_Key);
             loginText = Decrypt(loginTextAES, AES_IV, AES_Key);
             signatureText = Decrypt(signatureTextAES, AES_IV, AES_Key);
             downlistText = Decrypt(downlistTextAES, AES_IV, AES_Key);
@@ -579,7 +579,7 @@ namespace JalroFen
       /// <param name="e"></param>
       private void RadoiButtonICCard_Checked(object sender, RoutedEventArgs e)
       {
-         if (RadoiButtonICCard.IsChecked == new Nullable<bool>(true))
+         if (RadoiButtonICCard.IsChecked == true)
          {
             ICCard = true;
          }
@@ -596,7 +596,7 @@ namespace JalroFen
       /// <param name="e"></param>
       private void RadioButtonCertFile_Checked(object sender, RoutedEventArgs e)
       {
-         if (RadioButtonCertFile.IsChecked == new Nullable<bool>(true))
+         if (RadioButtonCertFile.IsChecked == true)
          {
             ICCard = false;
          }
