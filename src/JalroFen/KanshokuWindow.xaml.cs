@@ -192,15 +192,15 @@ new System.Diagnostics.TraceSource(typeof(KanshokuWindow).FullName);
                     }
 
                     //失効情報取得
-                    int validateResult = (int)await OcspClient.OcspClient.ValidateOCSP(
+                    OcspClient.OcspClient.CertificateStatusEnum validateResult = await OcspClient.OcspClient.ValidateOCSP(
                         TextBoxCertFilePath.Text,
                         this.PasswordBoxCert.Password,
                         MainWindow.ocspURL,
                         IssuerCert);
 
-                    // Any OCSP result other than zero is treated as a failure, so a certificate
+                    // Any OCSP result other than Good is treated as a failure, so a certificate
                     // whose status is not plainly good is rejected.
-                    if (validateResult != 0)
+                    if (validateResult != OcspClient.OcspClient.CertificateStatusEnum.Good)
                     {
                         throw new System.Exception(Message.Properties.Resources.MCE2069);
                     }
@@ -298,13 +298,13 @@ new System.Diagnostics.TraceSource(typeof(KanshokuWindow).FullName);
                 {
                     //内容確認
 
-                    foreach (string DetachedPath in xmlFiles)
+                    foreach (string xmlFile in xmlFiles)
                     {
                         var xmlDocument = new XmlDocument();
                         // Whitespace is kept so the loaded document matches the signed bytes as
                         // they were.
                         xmlDocument.PreserveWhitespace = true;
-                        xmlDocument.Load(DetachedPath);
+                        xmlDocument.Load(xmlFile);
 
                         XmlNodeList xmlList = xmlDocument.GetElementsByTagName("X509Certificate");
 
@@ -317,9 +317,9 @@ new System.Diagnostics.TraceSource(typeof(KanshokuWindow).FullName);
 
                         byte[] cert = null;
 
-                        foreach (var node in xmlList)
+                        foreach (XmlNode node in xmlList)
                         {
-                            var x509Cert = new X509Certificate2(Convert.FromBase64String(((XmlNode)node).InnerText));
+                            var x509Cert = new X509Certificate2(Convert.FromBase64String(node.InnerText));
 
                             // The first certificate whose Subject contains the judiciary
                             // organisation is taken; the rest, such as intermediate certificates,
