@@ -495,11 +495,8 @@ namespace HttpConnection
                 for (int i = 1; i <= fileNum; i++)
                 {
                     MultipartFormDataContent multipartFormDataContent = new MultipartFormDataContent();
-                    // The inner string.Format only produces the format string "{0:d4}" with no
-                    // argument, so ext comes out as ".{0:d4}" rather than ".0001"; SplitFiles
-                    // calls the same nested formatting, so the names it writes and the names read
-                    // here still agree.
-                    string ext = "." + string.Format(string.Format("{0:d4}", i));
+                    // The part's suffix, such as ".0001", is the one SplitFiles gave it.
+                    string ext = "." + string.Format("{0:d4}", i);
                     string upFile = zipfilePath + ext;
                     FileStream fs = new FileStream(upFile, FileMode.Open, FileAccess.Read);
 
@@ -721,7 +718,7 @@ namespace HttpConnection
                     // Part files are named with a four-digit, one-based suffix, for example
                     // "result.zip.0001"; UploadAsync rebuilds the same names, so both formats must
                     // stay in step.
-                    using (FileStream fsWrite = new FileStream(fileName + "." + string.Format(string.Format("{0:d4}", countFiles)), FileMode.Create, FileAccess.Write))
+                    using (FileStream fsWrite = new FileStream(fileName + "." + string.Format("{0:d4}", countFiles), FileMode.Create, FileAccess.Write))
                     {
                         fsWrite.Write(buf, 0, readBytes);
                         fsWrite.Close();
