@@ -99,7 +99,7 @@ namespace OcspClient
         {
             appTrace.TraceEvent(TraceEventType.Information, 1, "PostAsync start.");
 
-            var content = new System.Net.Http.ByteArrayContent(data);
+            var content = new ByteArrayContent(data);
             content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
             using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(accept));
@@ -196,7 +196,7 @@ namespace OcspClient
         /// </summary>
         private static void VerifyResponder(OcspResp ocspResponse, byte[] request, X509Certificate cacert)
         {
-            if (ocspResponse.Status != 0)
+            if (ocspResponse.Status != OcspRespStatus.Successful)
             {
                 return;
             }
@@ -217,7 +217,7 @@ namespace OcspClient
                 {
                     foreach (object usage in usages)
                     {
-                        if (usage.ToString() == "1.3.6.1.5.5.7.3.9")
+                        if (usage.ToString() == KeyPurposeID.IdKPOcspSigning.Id)
                         {
                             ocspSigning = true;
                         }
@@ -264,7 +264,7 @@ namespace OcspClient
 
             switch (ocspResponse.Status)
             {
-                case 0:
+                case OcspRespStatus.Successful:
                     //成功  
                     BasicOcspResp basicOcspResp =
                         (BasicOcspResp)ocspResponse.GetResponseObject();
@@ -326,19 +326,19 @@ namespace OcspClient
                     }
 
                     break;
-                case 1:
+                case OcspRespStatus.MalformedRequest:
                     appTrace.TraceEvent(TraceEventType.Error, 2, "VerifyResponse : " + Message.Properties.Resources.MCE2081);
                     throw new Exception(Message.Properties.Resources.MCE2081);
-                case 2:
+                case OcspRespStatus.InternalError:
                     appTrace.TraceEvent(TraceEventType.Error, 2, "VerifyResponse : " + Message.Properties.Resources.MCE2082);
                     throw new Exception(Message.Properties.Resources.MCE2082);
-                case 3:
+                case OcspRespStatus.TryLater:
                     appTrace.TraceEvent(TraceEventType.Error, 2, "VerifyResponse : " + Message.Properties.Resources.MCE2083);
                     throw new Exception(Message.Properties.Resources.MCE2083);
-                case 5:
+                case OcspRespStatus.SigRequired:
                     appTrace.TraceEvent(TraceEventType.Error, 2, "VerifyResponse : " + Message.Properties.Resources.MCE2084);
                     throw new Exception(Message.Properties.Resources.MCE2084);
-                case 6:
+                case OcspRespStatus.Unauthorized:
                     appTrace.TraceEvent(TraceEventType.Error, 2, "VerifyResponse : " + Message.Properties.Resources.MCE2085);
                     throw new Exception(Message.Properties.Resources.MCE2085);
 
